@@ -129,8 +129,8 @@ namespace PeltaLix.DemigodTree
         public void OnPointerClick(PointerEventData e)
         {
             if (!def.Purchasable) return;
-            if (e.button == PointerEventData.InputButton.Left) TreeWindow.Click(def, shift: false);
-            else if (e.button == PointerEventData.InputButton.Right) TreeWindow.Click(def, shift: true);
+            if (e.button == PointerEventData.InputButton.Left) TreeWindow.Click(def, right: false);
+            else if (e.button == PointerEventData.InputButton.Right) TreeWindow.Click(def, right: true);
         }
 
         public void OnPointerEnter(PointerEventData e) { TreeWindow.ShowTip(def); }

@@ -437,4 +437,12 @@ namespace PeltaLix.DemigodTree
         /// </summary>
         static bool Prefix() { return !TreeWindow.IsOpen && !TreeWindow.ClosedThisFrame; }
     }
+
+    internal enum RefundMode { Free, RespecItem, Off }
+
+    /// <summary>Read by configuration managers: IsAdminOnly locks the entry for non-admins.</summary>
+    internal sealed class ConfigurationManagerAttributes
+    {
+        public bool? IsAdminOnly;
+    }
 }

@@ -48,4 +48,7 @@ namespace PeltaLix.DemigodTree
             return "";
         }
     }
+
+    /// <summary>Below Haste the effects are instant; Haste and after are timed buffs.</summary>
+    internal enum SigEffect { None, Eitr, Heal, Stamina, Haste, Regen, Vigor, Focus }
 }

@@ -702,4 +702,9 @@ namespace PeltaLix.DemigodTree
             return null;
         }
     }
+
+    internal enum NodeKind { Root, Passive, Ability, Upgrade, Keystone, Harvest, KeyPassive }
+
+    /// <summary>What an automatic upgrade or keystone raises.</summary>
+    internal enum BoostMode { None, Power, Duration, Cooldown }
 }

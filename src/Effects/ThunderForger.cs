@@ -130,7 +130,7 @@ namespace PeltaLix.DemigodTree.Effects
 
             float shave = 0f;
             if (__instance is AbilityCombustion)
-                shave = 0.5f * Brokkr.R("") * Brokkr.Up;          // progressive: 0.5/level
+                shave = 0.5f * Brokkr.R("b_cb_up") * Brokkr.Up;          // progressive: 0.5/level
             else if (__instance is AbilityBomb)
                 shave = Brokkr.R("b_bo_key") > 0 ? 1f * Brokkr.Up : 0f; // 1s, upgradable
 
@@ -186,7 +186,7 @@ namespace PeltaLix.DemigodTree.Effects
         static void Duration(AbilityStoneShield __instance)
         {
             if (!Brokkr.Mine(__instance)) return;
-            int s = Brokkr.R("");
+            int s = Brokkr.R("b_ss_up");
             if (s > 0) shieldTimer(__instance) += s * Brokkr.Up;   // progressive: +1s/level
         }
 
@@ -207,7 +207,7 @@ namespace PeltaLix.DemigodTree.Effects
             if (!Brokkr.Mine(__instance)) return;
             var golem = __instance.StoneGolemCharacter;
             if (golem == null) return;
-            int r = Brokkr.R("");
+            int r = Brokkr.R("b_sg_up");
             bool key = Brokkr.R("b_sg_key") > 0;
             if (r <= 0 && !key) return;
 
@@ -229,7 +229,7 @@ namespace PeltaLix.DemigodTree.Effects
         static void GolemDamage(SE_Minion __instance, ref HitData __1)
         {
             if (!(__instance.Ability is AbilityElementalGolem a) || !Brokkr.Mine(a) || __1 == null) return;
-            if (Brokkr.R("") > 0) __1.m_damage.Modify(Brokkr.AbilityMult("b_sg_up"));
+            if (Brokkr.R("b_sg_up") > 0) __1.m_damage.Modify(Brokkr.AbilityMult("b_sg_up"));
         }
     }
 }
