@@ -39,7 +39,8 @@ public sealed class Host
         Chainloader.Start(plugins, Path.Combine(AppContext.BaseDirectory, "config"));
 
         var host = new Host();
-        host.Frame();
+        // The world takes a couple of seconds to load before the game's items exist.
+        for (int i = 0; i < 120; i++) host.Frame();
         new GameObject("ObjectDB").AddComponent<ObjectDB>();
         Item("Ruby", "Ruby", Skills.SkillType.None, default);
         Item("Coins", "Coins", Skills.SkillType.None, default);

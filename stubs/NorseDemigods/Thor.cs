@@ -19,12 +19,17 @@ namespace NorseDemigods.Attributes
     public class AttributeBearStrength : DemigodAttribute
     {
         public static ConfigEntry<int> BonusCarryWeight;
+        public static ConfigEntry<float> StaminaRegenerationModifier;
 
-        public static void SetupConfigs(ConfigFile config) =>
+        public static void SetupConfigs(ConfigFile config)
+        {
             BonusCarryWeight = config.Bind("Thor", "BonusCarryWeight", 100, "Carry weight.");
+            StaminaRegenerationModifier = config.Bind("Thor", "StaminaRegenerationModifier", 150f, "Stamina regeneration, percent of normal.");
+        }
 
         public int GetExtraCarryWeight() => BonusCarryWeight.Value;
-        public override string GetTooltip() => $"+{BonusCarryWeight.Value} carry weight.";
+        public float GetStaminaRegenerationFactor() => StaminaRegenerationModifier.Value / 100f;
+        public override string GetTooltip() => $"+{BonusCarryWeight.Value} carry weight, stamina regeneration {StaminaRegenerationModifier.Value:0.#}%.";
     }
 
     public class AttributeTitanLegs : DemigodAttribute
