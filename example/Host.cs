@@ -204,10 +204,10 @@ public sealed class Host
         Print("Spawned " + amount + " x " + item.m_shared.m_name + ".");
     }
 
-    /// <summary>As a configuration manager does: the newest plug-in's entry of that key wins.</summary>
+    /// <summary>As a configuration manager does; where several plug-ins have the key, the tree plug-in's wins.</summary>
     static void Set(string section, string key, string value)
     {
-        ConfigEntryBase entry = Chainloader.PluginInfos.Values.Reverse().SelectMany(i => i.Instance.Config)
+        ConfigEntryBase entry = Chainloader.PluginInfos.Values.OrderBy(i => i.Metadata.GUID != PeltaLix.DemigodTree.Plugin.Guid).SelectMany(i => i.Instance.Config)
             .Where(kv => kv.Key.Key.Equals(key, StringComparison.OrdinalIgnoreCase) && (section == null || kv.Key.Section == section))
             .Select(kv => kv.Value).FirstOrDefault();
         if (entry == null) { Print("No setting " + key + "."); return; }

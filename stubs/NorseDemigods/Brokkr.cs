@@ -198,8 +198,8 @@ namespace NorseDemigods.Abilities
         {
             var hit = new HitData();
             hit.m_damage.m_fire = GetDamage(Damage.Value);
-            hit.m_damage.m_chop = ChopDamage.Value;
             hit.m_damage.m_pickaxe = PickaxeDamage.Value;
+            hit.m_damage.m_chop = ChopDamage.Value;
             hit.m_toolTier = ToolTier.Value;
             HitAround(hit);
         }
