@@ -20,7 +20,7 @@ public sealed class Host
 {
     public const float FrameSeconds = 1f / 60f;
     public Character Dummy;
-    NodeViewTarget hovered;
+    GameObject hovered;
 
     public static void Main(string[] args)
     {
@@ -57,8 +57,9 @@ public sealed class Host
     static void Item(string prefab, string name, Skills.SkillType skill, HitData.DamageTypes damage)
     {
         var go = new GameObject(prefab);
-        ItemDrop.ItemData.SharedData shared = go.AddComponent<ItemDrop>().m_itemData.m_shared;
-        go.GetComponent<ItemDrop>().m_itemData.m_dropPrefab = go;
+        ItemDrop.ItemData data = go.AddComponent<ItemDrop>().m_itemData;
+        data.m_dropPrefab = go;
+        ItemDrop.ItemData.SharedData shared = data.m_shared;
         shared.m_name = name;
         shared.m_maxStackSize = 50;
         shared.m_skillType = skill;
@@ -97,18 +98,12 @@ public sealed class Host
         return w != null && w.gameObject.activeSelf ? w : null;
     }
 
-    sealed class NodeViewTarget
-    {
-        public IPointerClickHandler Click;
-        public IPointerEnterHandler Enter;
-        public IPointerExitHandler Exit;
-    }
-
-    static NodeViewTarget Node(string id)
+    /// <summary>A node of the open window, as Unity's event system would find it under the pointer.</summary>
+    static GameObject Node(string id)
     {
         GameObject go = Window()?.Find("Panel/Tree/Nodes/Node_" + id)?.gameObject;
-        if (go == null) { Print(Window() == null ? "The tree window is closed." : "No node " + id + "."); return null; }
-        return new NodeViewTarget { Click = go.GetComponent<IPointerClickHandler>(), Enter = go.GetComponent<IPointerEnterHandler>(), Exit = go.GetComponent<IPointerExitHandler>() };
+        if (go == null) Print(Window() == null ? "The tree window is closed." : "No node " + id + ".");
+        return go;
     }
 
     /// <summary>One player action, then one frame.</summary>
@@ -126,12 +121,12 @@ public sealed class Host
             case "key": Input.Press(Enum.Parse<KeyCode>(arg, true)); break;
             case "click":
             case "rclick":
-                Node(arg)?.Click.OnPointerClick(new PointerEventData { button = a[0] == "click" ? PointerEventData.InputButton.Left : PointerEventData.InputButton.Right });
+                Node(arg)?.GetComponent<IPointerClickHandler>().OnPointerClick(new PointerEventData { button = a[0] == "click" ? PointerEventData.InputButton.Left : PointerEventData.InputButton.Right });
                 break;
             case "hover":
-                hovered?.Exit.OnPointerExit(new PointerEventData());
+                if (hovered != null) hovered.GetComponent<IPointerExitHandler>().OnPointerExit(new PointerEventData());
                 hovered = arg == "-" ? null : Node(arg);
-                hovered?.Enter.OnPointerEnter(new PointerEventData());
+                if (hovered != null) hovered.GetComponent<IPointerEnterHandler>().OnPointerEnter(new PointerEventData());
                 break;
             case "reset":
                 if (Window() == null) Print("The tree window is closed.");

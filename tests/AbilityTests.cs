@@ -169,7 +169,7 @@ namespace NorseDemigodsTree.Tests
             string status = Game.Run("level 100", "key K", "click a_Dash", "click u_Dash", "click k_Dash", "cast AbilityDash", "status");
             Assert.Contains("Effect Thunder Road: 5s left (speed +0.2,", status);
             Game.Run("click u_LightningStrike", "click k_LightningStrike", "wait 3.1");
-            p.UseStamina(80f);
+            p.AddStamina(-80f);
             float stamina = p.GetStamina();
             Signatures.OnCast("AbilityLightningStrike");
             Assert.Equal(stamina + 10f, p.GetStamina(), 3);
@@ -205,10 +205,10 @@ namespace NorseDemigodsTree.Tests
             Assert.Equal(50f * 2f * 1.45f, Ability<AbilityBomb>().GetDamage(50f), 3);
             Assert.Equal(11f, Cooldown<AbilityBomb>());
 
-            p.SetMoveDir(new Vector3(1f, 0f, 0f));
+            AccessTools.Field(typeof(Character), "m_moveDir").SetValue(p, new Vector3(1f, 0f, 0f));
             Game.Run("click b_cb", "click b_cb_up", "click b_cb_up", "click b_cb_key", "cast AbilityCombustion");
             Assert.Equal(5f, Cooldown<AbilityCombustion>());
-            Assert.Equal(12f * 1.25f, p.GetVelocity().x, 3);
+            Assert.Equal(12f * 1.25f, ((Rigidbody)AccessTools.Field(typeof(Character), "m_body").GetValue(p)).linearVelocity.x, 3);
 
             p.SetHealth(50f);
             Game.Run("click b_ss", "click b_ss_up", "click b_ss_key", "cast AbilityStoneShield");

@@ -37,7 +37,6 @@ namespace NorseDemigodsTree.Tests
             Chainloader.PluginInfos.Remove(Plugin.Guid);
             try
             {
-                string output = Game.Run();
                 Chainloader.Start(new[] { Assembly.Load("Jotunn"), typeof(Plugin).Assembly }, "config");
                 Assert.False(Chainloader.PluginInfos.ContainsKey(Plugin.Guid));
             }

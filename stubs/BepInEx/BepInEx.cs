@@ -112,13 +112,12 @@ namespace BepInEx.Logging
 {
     public class ManualLogSource
     {
-        public string SourceName { get; }
-        public ManualLogSource(string sourceName) { SourceName = sourceName; }
+        readonly string sourceName;
+        public ManualLogSource(string sourceName) { this.sourceName = sourceName; }
 
-        void Log(string level, object data) => System.Console.WriteLine("[" + level.PadRight(7) + ":" + SourceName.PadLeft(10) + "] " + data);
+        void Log(string level, object data) => System.Console.WriteLine("[" + level.PadRight(7) + ":" + sourceName.PadLeft(10) + "] " + data);
         public void LogInfo(object data) => Log("Info", data);
         public void LogWarning(object data) => Log("Warning", data);
         public void LogError(object data) => Log("Error", data);
-        public void LogDebug(object data) => Log("Debug", data);
     }
 }

@@ -109,13 +109,11 @@ namespace BepInEx.Configuration
     {
         readonly Dictionary<ConfigDefinition, ConfigEntryBase> entries = new Dictionary<ConfigDefinition, ConfigEntryBase>();
         readonly Dictionary<ConfigDefinition, string> fromFile = new Dictionary<ConfigDefinition, string>();
-        public string ConfigFilePath { get; }
         public event EventHandler<SettingChangedEventArgs> SettingChanged;
 
         /// <summary>Reads "[Section]" and "Key = Value" lines of the file when it is there.</summary>
         public ConfigFile(string configPath)
         {
-            ConfigFilePath = configPath;
             if (!File.Exists(configPath)) return;
             string section = "";
             foreach (string raw in File.ReadAllLines(configPath))

@@ -168,9 +168,7 @@ namespace NorseDemigods.Abilities
         {
             Vector3 dir = Owner.GetMoveDir();
             Owner.ForceJump(new Vector3(dir.x * LaunchForce.Value, 8f, dir.z * LaunchForce.Value));
-            var hit = new HitData();
-            hit.m_damage.m_fire = Damage.Value * Helper.GetDamageModifier(Owner);
-            HitAround(hit);
+            HitAround(new HitData { m_damage = { m_fire = Damage.Value * Helper.GetDamageModifier(Owner) } });
         }
     }
 
@@ -279,9 +277,7 @@ namespace NorseDemigods.Abilities
 
         protected override void Act()
         {
-            var hit = new HitData();
-            hit.m_damage.m_lightning = Damage.Value * Helper.GetDamageModifier(Owner);
-            HitAround(hit);
+            HitAround(new HitData { m_damage = { m_lightning = Damage.Value * Helper.GetDamageModifier(Owner) } });
             Owner.Heal(HealAmount.Value * Helper.GetHealingModifier(Owner));
         }
     }

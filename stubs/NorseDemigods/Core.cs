@@ -161,11 +161,11 @@ namespace NorseDemigods
         public virtual void Update(float dt) { }
 
         /// <summary>Hands a copy of the hit to every character around, but the owner and minions.</summary>
-        protected void HitAround(HitData hit, Character from = null)
+        protected void HitAround(HitData hit)
         {
-            hit.SetAttacker(from ?? Owner);
+            hit.SetAttacker(Owner);
             foreach (Character c in Character.GetAllCharacters())
-                if (c != Owner && c != from && !c.GetSEMan().GetStatusEffects().OfType<SE_Minion>().Any())
+                if (c != Owner && !c.GetSEMan().GetStatusEffects().OfType<SE_Minion>().Any())
                     c.Damage(hit.Clone());
         }
     }

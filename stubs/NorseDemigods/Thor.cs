@@ -27,8 +27,6 @@ namespace NorseDemigods.Attributes
             StaminaRegenerationModifier = config.Bind("Thor", "StaminaRegenerationModifier", 150f, "Stamina regeneration, percent of normal.");
         }
 
-        public int GetExtraCarryWeight() => BonusCarryWeight.Value;
-        public float GetStaminaRegenerationFactor() => StaminaRegenerationModifier.Value / 100f;
         public override string GetTooltip() => $"+{BonusCarryWeight.Value} carry weight, stamina regeneration {StaminaRegenerationModifier.Value:0.#}%.";
     }
 
@@ -62,9 +60,7 @@ namespace NorseDemigods.Abilities
 
         protected override void Act()
         {
-            var hit = new HitData();
-            hit.m_damage.m_lightning = LightningDamage.Value * Helper.GetDamageModifier(Owner);
-            HitAround(hit);
+            HitAround(new HitData { m_damage = { m_lightning = LightningDamage.Value * Helper.GetDamageModifier(Owner) } });
         }
     }
 
@@ -117,9 +113,7 @@ namespace NorseDemigods.Abilities
 
         protected override void Act()
         {
-            var hit = new HitData();
-            hit.m_damage.m_lightning = StormDamage.Value * Helper.GetDamageModifier(Owner);
-            HitAround(hit);
+            HitAround(new HitData { m_damage = { m_lightning = StormDamage.Value * Helper.GetDamageModifier(Owner) } });
         }
     }
 

@@ -101,7 +101,6 @@ namespace UnityEngine
         public Transform parent { get; private set; }
         public Vector3 localScale = Vector3.one;
         public Quaternion localRotation;
-        public Vector3 position;
 
         public void SetParent(Transform p, bool worldPositionStays)
         {
@@ -121,9 +120,6 @@ namespace UnityEngine
             }
             return t;
         }
-
-        public int childCount => children.Count;
-        public Transform GetChild(int i) => children[i];
     }
 
     public class RectTransform : Transform

@@ -106,7 +106,6 @@ namespace UnityEngine
         public void SetPixels(Color[] colors) => pixels = (Color[])colors.Clone();
         public void SetPixels32(Color32[] colors) =>
             pixels = colors.Select(c => new Color(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f)).ToArray();
-        public Color GetPixel(int x, int y) => pixels[y * width + x];
         public void Apply() { }
     }
 

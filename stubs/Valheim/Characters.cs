@@ -38,9 +38,7 @@ public class Character : MonoBehaviour
     public void SetMaxHealth(float health) { m_maxHealth = health; m_health = Mathf.Min(m_health, health); }
     public void Heal(float hp, bool showText = true) => SetHealth(m_health + hp);
     public Vector3 GetMoveDir() => m_moveDir;
-    public void SetMoveDir(Vector3 dir) => m_moveDir = dir;
     public void ForceJump(Vector3 force) => m_body.linearVelocity = force;
-    public Vector3 GetVelocity() => m_body.linearVelocity;
 
     /// <summary>A hit starts here and is handed on as the game's damage call.</summary>
     public void Damage(HitData hit) => RPC_Damage(0L, hit);
@@ -114,7 +112,6 @@ public class Player : Humanoid
     public float GetStamina() => m_stamina;
     public float GetMaxStamina() => m_maxStamina;
     public void AddStamina(float v) => m_stamina = Mathf.Clamp(m_stamina + v, 0f, m_maxStamina);
-    public void UseStamina(float v) => AddStamina(-v);
     public float GetEitr() => m_eitr;
     public float GetMaxEitr() => m_maxEitr;
     public void AddEitr(float v) => m_eitr = Mathf.Clamp(m_eitr + v, 0f, m_maxEitr);
