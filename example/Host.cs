@@ -149,7 +149,7 @@ public sealed class Host
                 ItemDrop.ItemData weapon = player.GetCurrentWeapon();
                 if (weapon == null || !player.StartAttack(null, false)) { Print("No attack."); break; }
                 Attack at = player.m_currentAttack;
-                Print($"Attack: {at.m_attackAnimation}, chain {at.m_attackChainLevels}, angle {at.m_attackAngle}, height {at.m_attackHeight}; weapon back to {weapon.m_shared.m_attack.m_attackAnimation}.");
+                Print($"Attack: {at.m_attackAnimation}, chain {at.m_attackChainLevels} (hit {at.m_currentChainLevel + 1}), angle {at.m_attackAngle}, height {at.m_attackHeight}; weapon back to {weapon.m_shared.m_attack.m_attackAnimation}.");
                 break;
             case "clear":
             case "stat":

@@ -1330,6 +1330,8 @@ namespace PeltaLix.DemigodTree
             public ItemDrop.ItemData.SharedData Original;
         }
 
+        static readonly AccessTools.FieldRef<Humanoid, Attack> currentAttack = AccessTools.FieldRefAccess<Humanoid, Attack>("m_currentAttack");
+
         static void ClawPrefix(Humanoid __instance, bool secondaryAttack, ref ClawState __state)
         {
             __state = null;
@@ -1340,7 +1342,8 @@ namespace PeltaLix.DemigodTree
                 if (secondaryAttack || !cfgEnabled.Value || !cfgClaws.Value) return;
                 Player player = __instance as Player;
                 if (player == null || player != Player.m_localPlayer) return;
-                if (player.InAttack()) return;    // an ongoing attack keeps its animation
+                // An ongoing attack keeps its animation; the next hit of a claw chain is a claw swing too.
+                if (player.InAttack() && currentAttack(player)?.m_attackAnimation != ClawAnimation) return;
                 ItemDrop.ItemData weapon = player.GetCurrentWeapon();
                 if (weapon == null || weapon.m_shared == null || weapon.m_shared.m_attack == null) return;
                 if (!IsClawWeapon(player, weapon)) return;

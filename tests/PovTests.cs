@@ -164,6 +164,9 @@ namespace NorseDemigodsTree.Tests
             Game.Run("attack");
             Assert.Equal(("dualaxes", 4, 90f, 0.6f), (p.m_currentAttack.m_attackAnimation, p.m_currentAttack.m_attackChainLevels, p.m_currentAttack.m_attackAngle, p.m_currentAttack.m_attackHeight));
             Assert.Same(own, p.GetCurrentWeapon().m_shared);
+            Game.Run("attack");     // queued while the first swing runs: the chain's second hit
+            Assert.Equal(("dualaxes", 1), (p.m_currentAttack.m_attackAnimation, p.m_currentAttack.m_currentChainLevel));
+            Assert.Same(own, p.GetCurrentWeapon().m_shared);
 
             var harmony = new Harmony("tests.throwing-attack");
             harmony.Patch(AccessTools.Method(typeof(Attack), "Start"), prefix: new HarmonyMethod(typeof(PovTests), nameof(Throw)));

@@ -68,15 +68,15 @@ public class Humanoid : Character
     public bool InAttack() => m_currentAttack != null;
 
     /// <summary>Starts the current weapon's attack from its shared data; the swing lasts one
-    /// second and hits every other character.</summary>
+    /// second and hits every other character. While a chained swing runs, this is its next hit.</summary>
     public bool StartAttack(Character target, bool secondaryAttack)
     {
-        if (InAttack()) return false;
+        if (InAttack() && m_currentAttack.m_attackChainLevels <= 1) return false;
         ItemDrop.ItemData weapon = GetCurrentWeapon();
         if (weapon == null) return false;
         Attack attack = (secondaryAttack ? weapon.m_shared.m_secondaryAttack : weapon.m_shared.m_attack)?.Clone();
         if (attack == null) return false;
-        attack.Start(this, weapon);
+        attack.Start(this, weapon, m_currentAttack);
         m_currentAttack = attack;
         m_attackTimer = 1f;
         foreach (Character c in GetAllCharacters().Where(c => c != this))
@@ -169,9 +169,18 @@ public class Attack
     public string m_attackAnimation = "";
     public int m_attackChainLevels;
     public float m_attackAngle, m_attackHeight, m_attackHeightChar1, m_attackHeightChar2;
+    public int m_currentChainLevel;
 
     public Attack Clone() => (Attack)MemberwiseClone();
-    public bool Start(Humanoid character, ItemDrop.ItemData weapon) => true;
+
+    /// <summary>Following a swing with the same animation, this is the chain's next hit;
+    /// anything else starts the chain again.</summary>
+    public bool Start(Humanoid character, ItemDrop.ItemData weapon, Attack previousAttack)
+    {
+        m_currentChainLevel = previousAttack != null && previousAttack.m_attackAnimation == m_attackAnimation
+            ? (previousAttack.m_currentChainLevel + 1) % m_attackChainLevels : 0;
+        return true;
+    }
 }
 
 public class StatusEffect : ScriptableObject
