@@ -49,7 +49,7 @@ namespace PeltaLix.DemigodTree
         // prefab and sprite names, protocol flags and the like are not strengths.
         static readonly Regex PassiveSkip = new Regex("Cooldown|Interval|Delay|Period|WarmUp|Time|Threshold|Trigger|Radius|Range|Distance|Penalty|Divisor|List|Prefab|CustomData|DataVersion|BUFF_|FIRE_|Forbid|Prevent|Display|Replace|Enable|Play|BoltSpeed|Seek", RegexOptions.Compiled);
         static readonly Regex PowerMatch = new Regex("Damage|Heal|HealthAt|HealthRestored|HealthRegeneration|HealthPointsPer|^Bonus|StaminaRegeneration|CultivatingSpeed|TeleportRangeAt", RegexOptions.Compiled);
-        static readonly Regex PowerSkip = new Regex("Delay|Radius|Range|Interval|Start|End|Time|Peak|Threshold|Resource|Trees|Ores|Mine|Taken|Trigger|Velocity|Chance|Fraction|Ratio|Cap|Reset|Coefficient|Capsule|Infused|Loss|Limit|MinHealth|PerStar|Fed|Reflect|Duration", RegexOptions.Compiled);
+        static readonly Regex PowerSkip = new Regex("Delay|Radius|(?<!Teleport)Range|Interval|Start|End|Time|Peak|Threshold|Resource|Trees|Ores|Mine|Taken|Trigger|Velocity|Chance|Fraction|Ratio|Cap|Reset|Coefficient|Capsule|Infused|Loss|Limit|MinHealth|PerStar|Fed|Reflect|Duration", RegexOptions.Compiled);
         static readonly Regex DurationMatch = new Regex("Duration", RegexOptions.Compiled);
         static readonly Regex DurationSkip = new Regex("Fx|Attack|Rest|Min|Max|Phase|Pull|Peak|Infused", RegexOptions.Compiled);
 

@@ -81,14 +81,14 @@ namespace PeltaLix.DemigodTree
                 {
                     try
                     {
-                        // A file that exists but does not decode gives null here, and that null is
-                        // returned without trying the next path or the built-in art.
-                        return Load(File.ReadAllBytes(p), name);
+                        // A file that exists but does not decode gives null here, and the next path
+                        // or the built-in art is tried.
+                        Texture2D t = Load(File.ReadAllBytes(p), name);
+                        if (t != null) return t;
                     }
                     catch (System.Exception e)
                     {
                         Plugin.Log.LogWarning("Could not load icon " + p + ": " + e.Message);
-                        // Only an exception moves on to the next path.
                         continue;
                     }
                 }
@@ -209,7 +209,7 @@ namespace PeltaLix.DemigodTree
             // LoadImage resizes the 2x2 texture to the image's own size.
             Texture2D t = new Texture2D(2, 2, TextureFormat.RGBA32, false) { name = name };
             t.wrapMode = TextureWrapMode.Clamp;
-            if (!ImageConversion.LoadImage(t, bytes)) return null;
+            if (!ImageConversion.LoadImage(t, bytes)) { Object.Destroy(t); return null; }
             return t;
         }
 

@@ -28,6 +28,7 @@ namespace PeltaLix.DemigodTree
             if (!canBuyNow || !Plugin.HighlightAffordable.Value)
             {
                 ringImg.color = ringBase;
+                ringImg.rectTransform.localScale = Vector3.one;
                 return;
             }
             // gentle pulse: lerp toward warm gold-white, plus a 5 % size pulse

@@ -171,7 +171,7 @@ namespace PeltaLix.DemigodTree.Effects
         static void Damage(AbilityBomb __instance, ref float __result) { if (Brokkr.Mine(__instance)) __result *= Brokkr.AbilityMult("b_bo_up"); }
 
         [HarmonyPatch(typeof(AbilityBomb), nameof(AbilityBomb.GetAoeDamageRadius)), HarmonyPostfix]
-        static void Radius(ref int __result) { if (Brokkr.R("b_bo_up") >= 3) __result += TreeDefs.BiggerBoomRadius; }
+        static void Radius(AbilityBomb __instance, ref int __result) { if (Brokkr.Mine(__instance) && Brokkr.R("b_bo_up") >= 3) __result += TreeDefs.BiggerBoomRadius; }
     }
 
     [HarmonyPatch]
