@@ -141,7 +141,7 @@ public sealed class Host
             case "show": Show(); break;
             case "status": Status(player); break;
             case "equip":
-                ItemDrop.ItemData item = ObjectDB.instance.GetItemPrefab(arg)?.GetComponent<ItemDrop>().m_itemData.Clone();
+                ItemDrop.ItemData item = NewItem(arg);
                 player.EquipItem(item);
                 Print(item == null ? "No item " + arg + "." : "Equipped " + item.m_shared.m_name + ".");
                 break;
@@ -190,9 +190,12 @@ public sealed class Host
         else if (ability.CanExecute(true)) { ability.Execute(); Print("Cast " + name + "."); }
     }
 
+    /// <summary>A new item of the prefab, or null when the item database has none.</summary>
+    static ItemDrop.ItemData NewItem(string prefab) => ObjectDB.instance.GetItemPrefab(prefab)?.GetComponent<ItemDrop>().m_itemData.Clone();
+
     static void Spawn(Player player, string prefab, int amount)
     {
-        ItemDrop.ItemData item = ObjectDB.instance.GetItemPrefab(prefab)?.GetComponent<ItemDrop>().m_itemData.Clone();
+        ItemDrop.ItemData item = NewItem(prefab);
         if (item == null) { Print("No prefab " + prefab + "."); return; }
         item.m_stack = amount;
         player.GetInventory().AddItem(item);
