@@ -15,8 +15,8 @@ namespace PeltaLix.DemigodTree
     [BepInPlugin(Guid, Name, Version)]
     [BepInDependency("NorseDemigods", BepInDependency.DependencyFlags.HardDependency)]
     [BepInDependency(Jotunn.Main.ModGuid)]
-    [BepInDependency("treextr.pathofvalheiman", BepInDependency.DependencyFlags.SoftDependency)]
-    [BepInDependency("PeltaLix.DemigodsPovBridge", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(PovHalls.PovGuid, BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(PovBridge.Guid, BepInDependency.DependencyFlags.SoftDependency)]
     [NetworkCompatibility(CompatibilityLevel.EveryoneMustHaveMod, VersionStrictness.Minor)]
     public class Plugin : BaseUnityPlugin
     {

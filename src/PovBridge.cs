@@ -172,7 +172,7 @@ namespace PeltaLix.DemigodTree
         {
             // The standalone NorseDemigodsPovBridge mod would scale each ability twice and
             // apply the claw swipe twice.
-            if (Chainloader.PluginInfos.ContainsKey("PeltaLix.DemigodsPovBridge"))
+            if (Chainloader.PluginInfos.ContainsKey(Guid))
             {
                 Log.LogInfo("The standalone NorseDemigodsPovBridge mod is installed, so the built-in " +
                             "bridge stays off. Remove that mod to use the built-in one.");
@@ -1030,7 +1030,7 @@ namespace PeltaLix.DemigodTree
                               + ") more=x" + more.ToString("0.###", CultureInfo.InvariantCulture)
                               + " crit=" + crit.ToString("0.####", CultureInfo.InvariantCulture)
                               + " critDmg=" + critMul.ToString("0.####", CultureInfo.InvariantCulture)
-                              + " (avg-crit factor x" + (1f + Math.Min(1f, Math.Max(0f, crit)) * (1.5f + critMul - 1f)).ToString("0.###", CultureInfo.InvariantCulture) + ", applied: "
+                              + " (avg-crit factor x" + (1f + Math.Min(1f, Math.Max(0f, crit)) * (CritBaseMultiplier + critMul - 1f)).ToString("0.###", CultureInfo.InvariantCulture) + ", applied: "
                               + (cfgCritMode.Value == "ExpectedValue" && Scoped() ? "yes" : "no") + ") | named-stat sum="
                               + named.ToString("0.####", CultureInfo.InvariantCulture) + " | mode=" + (Scoped() ? cfgMode.Value : "StatNames");
                 string prev;
@@ -1125,8 +1125,8 @@ namespace PeltaLix.DemigodTree
                 if (rpcDamage != null)
                 {
                     harmony.Patch(rpcDamage,
-                        prefix: new HarmonyMethod(preArrive) { priority = 0 },
-                        postfix: new HarmonyMethod(post) { priority = 0 });
+                        prefix: new HarmonyMethod(preArrive) { priority = Priority.Last },
+                        postfix: new HarmonyMethod(post) { priority = Priority.Last });
                     stages += 2;
                 }
                 else Log.LogWarning("Hit log: Character.RPC_Damage(long, HitData) not found; stages 2 and 3 unavailable.");

@@ -32,8 +32,8 @@ namespace PeltaLix.DemigodTree
             // percentages.
             string n = TreeDefs.Orange(ScaledAmount.ToString("0.#") + (Effect >= SigEffect.Haste ? "%" : ""));
             string s = TreeDefs.Orange(Seconds.ToString("0.#") + "s");
-            // The cooldown shown is fixed at 3 seconds in this text.
-            string cool = " (at most once every " + 3f.ToString("0.#") + "s)";
+            // The cooldown shown is the one OnCast keeps between instant restores.
+            string cool = " (at most once every " + Signatures.InstantCooldown.ToString("0.#") + "s)";
             switch (Effect)
             {
                 case SigEffect.Eitr:    return "Casting " + ability + " gives back " + n + " eitr" + cool + ".";

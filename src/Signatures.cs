@@ -45,10 +45,9 @@ namespace PeltaLix.DemigodTree
             // A zero or negative scaled amount grants nothing and does not start the cooldown.
             if (amt <= 0) return;
 
-            // Treats every effect whose numeric value is below 4 as instant and everything else as
-            // a timed buff, so reordering or inserting SigEffect members changes which branch an
-            // effect takes.
-            if ((int)sig.Effect < 4)
+            // Effects below Haste are instant and the rest are timed buffs, so reordering or
+            // inserting SigEffect members changes which branch an effect takes.
+            if (sig.Effect < SigEffect.Haste)
             {
                 // The cooldown is tracked separately for each god and keystone, so different
                 // keystones never block each other.

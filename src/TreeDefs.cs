@@ -231,7 +231,7 @@ namespace PeltaLix.DemigodTree
 
             // Angle between neighbouring abilities, spread evenly over the
             // ability arc.
-            float AbilityStepPx = Na > 1 ? 148f / (Na - 1) : 0;
+            float abilityStep = Na > 1 ? 2f * AbilitySpread / (Na - 1) : 0;
 
             // Half of TipGap as an angle in degrees at RingTip. With z = 1 and RingAbility 350,
             // RingTip is 350 + 190 + 185 = 725, and the offset is 124 / (2 × 725 × 0.01745 × 0.85)
@@ -244,7 +244,7 @@ namespace PeltaLix.DemigodTree
             if (Na > 1)
             {
                 // With six abilities the cap is 0.3 × 29.6 ≈ 8.9°, so a 5.8° offset stands.
-                tipOffset = Mathf.Min(tipOffset, AbilityStepPx * 0.30f);
+                tipOffset = Mathf.Min(tipOffset, abilityStep * 0.30f);
             }
 
             for (int i = 0; i < Na; i++)
@@ -252,11 +252,10 @@ namespace PeltaLix.DemigodTree
                 NodeDef a = abilities[i];
                 a.Ring = 1;
                 a.Radius = t.RingAbility;
-                // Angles run from -74° to -74 + 148 = +74°, so the 148 used for the step must
-                // equal 2 × AbilitySpread. Six abilities get a 29.6° step: -74, -44.4, -14.8,
-                // 14.8, 44.4, 74. A single ability sits at 0°, which also keeps Na - 1 = 0 out of
-                // the divisor.
-                a.Angle = Na == 1 ? 0f : -AbilitySpread + AbilityStepPx * i;
+                // Angles run from -74° to -74 + 148 = +74°. Six abilities get a 29.6° step: -74,
+                // -44.4, -14.8, 14.8, 44.4, 74. A single ability sits at 0°, which also keeps
+                // Na - 1 = 0 out of the divisor.
+                a.Angle = Na == 1 ? 0f : -AbilitySpread + abilityStep * i;
 
                 // Only upgrades that hang directly off an ability, and their children, get placed.
                 // The root is never placed, so its Radius stays 0 at the centre.

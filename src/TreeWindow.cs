@@ -694,7 +694,7 @@ namespace PeltaLix.DemigodTree
             resetLabel.color = enabled ? Cream : Muted;
             // The full reason appears when you click while it is greyed out;
             // inlining it here squashed the reset label against the tooltip.
-            string rightClick = mode == default(RefundMode) ? "Right-click: refund a rank\n" : "";
+            string rightClick = mode == RefundMode.Free ? "Right-click: refund a rank\n" : "";
             hint.text = $"Left-click: add a rank\n{rightClick}{Plugin.ToggleKey.Value} or Esc: close";
         }
 
@@ -728,7 +728,7 @@ namespace PeltaLix.DemigodTree
         private const float TipW = 380f, TipH = 660f;
 
         // Ellipse, not circle; see Pos.
-        private const float YScale = 0.85f;
+        private const float YScale = TreeDefs.YSquash;
 
         private static GameObject root;
         private static RectTransform panelRt;

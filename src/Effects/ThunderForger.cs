@@ -112,7 +112,7 @@ namespace PeltaLix.DemigodTree.Effects
         [HarmonyPatch(typeof(AbilityLightningTorpedo), nameof(AbilityLightningTorpedo.OnProjectileHitEnemy)), HarmonyPostfix]
         static void StormBattery(AbilityLightningTorpedo __instance)
         {
-            if (!Brokkr.Mine(__instance) || Brokkr.R("b_lt_key") <= 0 || UnityEngine.Random.value > 0.3f * Brokkr.Up) return;
+            if (!Brokkr.Mine(__instance) || Brokkr.R("b_lt_key") <= 0 || UnityEngine.Random.value > TreeDefs.StormBatteryChance * Brokkr.Up) return;
             SE_Demigod se = __instance.Demigod != null ? __instance.Demigod.DemigodStatusEffect : null;
             if (se != null) se.AddEnergy(1);
         }
@@ -130,9 +130,9 @@ namespace PeltaLix.DemigodTree.Effects
 
             float shave = 0f;
             if (__instance is AbilityCombustion)
-                shave = 0.5f * Brokkr.R("b_cb_up") * Brokkr.Up;          // progressive: 0.5/level
+                shave = TreeDefs.AfterburnerCut * Brokkr.R("b_cb_up") * Brokkr.Up;          // progressive: 0.5/level
             else if (__instance is AbilityBomb)
-                shave = Brokkr.R("b_bo_key") > 0 ? 1f * Brokkr.Up : 0f; // 1s, upgradable
+                shave = Brokkr.R("b_bo_key") > 0 ? TreeDefs.ShortFuseCut * Brokkr.Up : 0f; // 1s, upgradable
 
             if (shave <= 0 || cooldownSe == null) return;
 
@@ -158,7 +158,7 @@ namespace PeltaLix.DemigodTree.Effects
             var rb = body(owner);
             if (rb == null || moveDir(owner) == Vector3.zero) return;            // only while moving
             var v = rb.linearVelocity;
-            float s = 1f + 0.25f * Brokkr.Up;
+            float s = 1f + TreeDefs.BlastOffBonus * Brokkr.Up;
             rb.linearVelocity = new Vector3(v.x * s, v.y, v.z * s);
             Plugin.Debug($"[Brokkr] Blast Off: {new Vector2(v.x, v.z).magnitude:0.#} -> {new Vector2(v.x, v.z).magnitude * s:0.#}");
         }
@@ -194,7 +194,7 @@ namespace PeltaLix.DemigodTree.Effects
         static void Stride(AbilityStoneShield __instance, ref float __result)
         {
             if (Brokkr.Mine(__instance) && Brokkr.R("b_ss_key") > 0)
-                __result += 0.15f * Brokkr.Up;     // Granite Stride: +15% move speed
+                __result += TreeDefs.IronStrideBonus * Brokkr.Up;     // Iron Stride: +15% move speed
         }
     }
 
@@ -220,7 +220,7 @@ namespace PeltaLix.DemigodTree.Effects
             {
                 if (!(se is SE_Minion m)) continue;
                 if (r > 0) m.MaxHealth = golem.GetMaxHealth();
-                if (key) m.Duration += 30f * Brokkr.Up;
+                if (key) m.Duration += TreeDefs.LivingForgeSeconds * Brokkr.Up;
             }
         }
 
