@@ -207,8 +207,7 @@ namespace PeltaLix.DemigodTree
                 return;
             }
 
-            int patched;
-            patched = Patch(harmony, helper, "GetDamageModifier", "DamagePostfix");
+            int patched = Patch(harmony, helper, "GetDamageModifier", "DamagePostfix");
             patched += Patch(harmony, helper, "GetHealingModifier", "HealingPostfix");
             patched += Patch(harmony, helper, "GetSummonDamageModifier", "SummonPostfix");
             // Any one successful hook enables the bridge. A modifier that failed to hook stays
@@ -937,7 +936,7 @@ namespace PeltaLix.DemigodTree
                 // Only DamagePct goes through the scoped lookup. Every other 'always' stat is read
                 // unscoped by name, with its weight.
                 if (string.Equals(r.Stat, "DamagePct", StringComparison.OrdinalIgnoreCase))
-                        sum += ScopedGet("DamagePct", scope, key, false) * r.Weight;
+                    sum += ScopedGet("DamagePct", scope, key, false) * r.Weight;
                 else
                     sum += Read(r.Stat) * r.Weight;
             }

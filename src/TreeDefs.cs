@@ -93,12 +93,8 @@ namespace PeltaLix.DemigodTree
                 t.Add(passive);
             }
 
-            foreach (var pair in g.Abilities)
+            foreach (var (k, starter, harvest) in g.Abilities)
             {
-                string k = pair.Item1;
-                bool starter = pair.Item2;
-                bool harvest = pair.Item3;
-
                 string cls = "Ability" + k;
                 string name = SplitName(k);
                 Signature sig = Signatures.For(g.Name, k);
@@ -436,15 +432,15 @@ namespace PeltaLix.DemigodTree
                         + " lightning damage, other melee weapons " + Orange("+" + Pct(m)) + ".";
                     if (r >= 2)
                     {
-                        s += " Gain " + Orange("+" + Num((float)Nd.Cfg(tf, "BaseEitr", 25f)))
-                            + " base eitr and " + Orange("+" + Num((float)Nd.Cfg(tf, "BonusEnergy", 1f)))
+                        s += " Gain " + Orange("+" + Num(Nd.Cfg(tf, "BaseEitr", 25f)))
+                            + " base eitr and " + Orange("+" + Num(Nd.Cfg(tf, "BonusEnergy", 1f)))
                             + " energy.";
                     }
                     if (r >= 3)
                     {
-                        s += " Axe and club hits spread " + Orange(Pct((float)Nd.Cfg(tf, "AoeDamageFactor", 35f)))
+                        s += " Axe and club hits spread " + Orange(Pct(Nd.Cfg(tf, "AoeDamageFactor", 35f)))
                             + " of their damage as lightning; two-handed attack speed "
-                            + Orange("+" + Pct((float)Nd.Cfg(tf, "BonusAttackSpeedTwoHanded", 25f)))
+                            + Orange("+" + Pct(Nd.Cfg(tf, "BonusAttackSpeedTwoHanded", 25f)))
                             + "; faster crossbow reload.";
                     }
                     return s;
@@ -464,12 +460,12 @@ namespace PeltaLix.DemigodTree
                         // The config holds the drain as a percent of normal, so 70 means 30% less.
                         // PassiveShare(r - 1, 2) starts this bonus at rank 2: half at rank 2
                         // (15%), all of it at rank 3.
-                        s += " Attacks drain " + Orange(Pct((100f - (float)Nd.Cfg(ts, "StaminaDrainModifierFromAttacking", 70f))
+                        s += " Attacks drain " + Orange(Pct((100f - Nd.Cfg(ts, "StaminaDrainModifierFromAttacking", 70f))
                             * PassiveShare(r - 1, 2))) + " less stamina.";
                     }
                     if (r >= 3)
                     {
-                        s += " Ignore up to " + Orange(Pct((float)Nd.Cfg(ts, "MaxMovementPenaltyIgnored", 30f)))
+                        s += " Ignore up to " + Orange(Pct(Nd.Cfg(ts, "MaxMovementPenaltyIgnored", 30f)))
                             + " of the movement penalty from heavy gear.";
                     }
                     return s;
@@ -485,7 +481,7 @@ namespace PeltaLix.DemigodTree
                     if (r >= 3)
                     {
                         s += " Every crafting station counts as "
-                            + Orange("+" + Num((float)Nd.Cfg(bs, "BonusCraftingStationLevel", 1f)))
+                            + Orange("+" + Num(Nd.Cfg(bs, "BonusCraftingStationLevel", 1f)))
                             + " level higher.";
                     }
                     return s;
@@ -509,16 +505,16 @@ namespace PeltaLix.DemigodTree
                     float share = PassiveShare(r, 2);
                     string s = "Move " + Orange("+" + Pct(Nd.Cfg(sl, "BonusMovementSpeed", 10f) * share))
                         + " faster; sprinting drains "
-                        + Orange(Pct((100f - (float)Nd.Cfg(sl, "StaminaDrainModifierFromSprinting", 60f)) * share))
+                        + Orange(Pct((100f - Nd.Cfg(sl, "StaminaDrainModifierFromSprinting", 60f)) * share))
                         + " less stamina.";
                     if (r >= 2)
                     {
-                        s += " Jump with " + Orange("+" + Pct((float)Nd.Cfg(sl, "BonusJumpForce", 20f)))
+                        s += " Jump with " + Orange("+" + Pct(Nd.Cfg(sl, "BonusJumpForce", 20f)))
                             + " more force.";
                     }
                     if (r >= 3)
                     {
-                        s += " Jumping drains " + Orange(Pct(100f - (float)Nd.Cfg(sl, "StaminaDrainModifierFromJumping", 30f)))
+                        s += " Jumping drains " + Orange(Pct(100f - Nd.Cfg(sl, "StaminaDrainModifierFromJumping", 30f)))
                             + " less stamina.";
                     }
                     return s;

@@ -79,7 +79,7 @@ namespace PeltaLix.DemigodTree
             }
             // Compared by reference, so any other GodTree instance causes a rebuild, even one that
             // would compare equal.
-            if (root == null || (object)tree != (object)t)
+            if (root == null || tree != t)
             {
                 Build(t);
             }
@@ -447,7 +447,7 @@ namespace PeltaLix.DemigodTree
             string over = freePoints < 0 ? $"   <color=#E05050>({-freePoints} over budget: refund some ranks)</color>" : "";
 
             string source = PovHalls.TreeFromHalls
-                ? $"Halls cleared {PovHalls.Clears(null)}"
+                ? $"Halls cleared {PovHalls.Clears()}"
                 : $"Demigod skill {Mathf.FloorToInt(level)}   •   next point at level {Progress.NextPointLevel()}";
             string eitrNow = "";
             if (PovHalls.AnyAscendancy)
@@ -459,7 +459,7 @@ namespace PeltaLix.DemigodTree
                           + (freeEitr < 0 ? $" <color=#E05050>({-freeEitr} over)</color>" : "");
                 if (!PovHalls.TreeFromHalls)
                 {
-                    source += $"   •   Halls cleared {PovHalls.Clears(null)}";
+                    source += $"   •   Halls cleared {PovHalls.Clears()}";
                 }
             }
             points.text = $"Points: <color=#F0AA3C>{Mathf.Max(freePoints, 0)}</color> available   " +
