@@ -342,7 +342,7 @@ namespace PeltaLix.DemigodTree
         }
 
         // Preview state: while a slot is being described, that slot's class and
-        // rank are read from there instead of the Progress queues.
+        // rank are read from here instead of from Progress.
         static string previewClass;
         static int previewRank = -1;
 

@@ -47,11 +47,11 @@ namespace PeltaLix.DemigodTree
         internal static int Earned()
         {
             // Where the points come from: could be the demigod level, could be PoV clears.
-            int fromLevel = PovHalls.TreeFromHalls
+            int fromSource = PovHalls.TreeFromHalls
                 ? PovHalls.TreePoints()
                 : Mathf.FloorToInt(Nd.DemigodSkillLevel(Player.m_localPlayer) / Mathf.Max(1, Plugin.LevelsPerPoint.Value));
 
-            int earned = fromLevel + Plugin.BonusPoints.Value;
+            int earned = fromSource + Plugin.BonusPoints.Value;
             // Here the bonus is added before the cap, unlike ascendancy. A cap of 0 or less means
             // no cap. Example: 7 plus 3 is 10, capped at 8.
             return Plugin.MaxTreePoints.Value <= 0 ? earned : Mathf.Min(earned, Plugin.MaxTreePoints.Value);

@@ -449,21 +449,21 @@ namespace PeltaLix.DemigodTree
             string source = PovHalls.TreeFromHalls
                 ? $"Halls cleared {PovHalls.Clears()}"
                 : $"Demigod skill {Mathf.FloorToInt(level)}   •   next point at level {Progress.NextPointLevel()}";
-            string eitrNow = "";
+            string ascendancyNow = "";
             if (PovHalls.AnyAscendancy)
             {
-                int earnedEitr = Progress.EarnedAscendancy();
-                int spentEitr = Progress.SpentAscendancy(tree.God);
-                int freeEitr = earnedEitr - spentEitr;
-                eitrNow = $"   •   Ascendancy: <color=#B58CFF>{Mathf.Max(freeEitr, 0)}</color> ({spentEitr}/{earnedEitr})"
-                          + (freeEitr < 0 ? $" <color=#E05050>({-freeEitr} over)</color>" : "");
+                int earnedAscendancy = Progress.EarnedAscendancy();
+                int spentAscendancy = Progress.SpentAscendancy(tree.God);
+                int freeAscendancy = earnedAscendancy - spentAscendancy;
+                ascendancyNow = $"   •   Ascendancy: <color=#B58CFF>{Mathf.Max(freeAscendancy, 0)}</color> ({spentAscendancy}/{earnedAscendancy})"
+                          + (freeAscendancy < 0 ? $" <color=#E05050>({-freeAscendancy} over)</color>" : "");
                 if (!PovHalls.TreeFromHalls)
                 {
                     source += $"   •   Halls cleared {PovHalls.Clears()}";
                 }
             }
             points.text = $"Points: <color=#F0AA3C>{Mathf.Max(freePoints, 0)}</color> available   " +
-                          $"({spent} spent / {earned} earned){eitrNow}   •   {source}{over}";
+                          $"({spent} spent / {earned} earned){ascendancyNow}   •   {source}{over}";
 
             foreach (NodeView v in views)
             {
@@ -526,7 +526,7 @@ namespace PeltaLix.DemigodTree
                 sb.Append($"Every demigod starts with <color=#F0AA3C>+{Plugin.BaseEitr.Value:0} base eitr</color>. Everything else is earned here.\n\n");
                 // Counts the ranks across the whole tree that are paid in ascendancy. They are
                 // taken out of the tree point total shown below.
-                int eitrNodes = PovHalls.AnyAscendancy ? tree.Nodes.Sum(x => Progress.AscendancyCost(x)) : 0;
+                int ascendancyRanks = PovHalls.AnyAscendancy ? tree.Nodes.Sum(x => Progress.AscendancyCost(x)) : 0;
                 if (PovHalls.TreeFromHalls)
                 {
                     sb.Append($"Points come only from the Halls of Oaths: {Plugin.TreePointsPerClear.Value} per floor or hall map claimed at the altar.\n");
@@ -537,7 +537,7 @@ namespace PeltaLix.DemigodTree
                     // points, the cap reads 22.
                     sb.Append($"Points come from your demigod skill: 1 every {Plugin.LevelsPerPoint.Value} levels (up to {Mathf.FloorToInt(100f / Mathf.Max(1, Plugin.LevelsPerPoint.Value)) + Plugin.BonusPoints.Value}).\n");
                 }
-                if (eitrNodes > 0)
+                if (ascendancyRanks > 0)
                 {
                     var paid = new List<string>();
                     if (Plugin.AbilitiesNeedAscendancy.Value) paid.Add("ability unlocks");
@@ -548,7 +548,7 @@ namespace PeltaLix.DemigodTree
                     sb.Append($"<color=#B58CFF>Demigod ascendancy points</color> pay for {string.Join(", ", paid)}: {Plugin.AscendancyPointsPerClear.Value} per Halls " +
                               "floor or hall map. They are separate from Path of Valheiman's own ascension points.\n");
                 }
-                sb.Append($"\nThis tree holds {tree.MaxPoints - eitrNodes} points" + (eitrNodes > 0 ? $" and {eitrNodes} ascendancy points" : "") + ", so choose.");
+                sb.Append($"\nThis tree holds {tree.MaxPoints - ascendancyRanks} points" + (ascendancyRanks > 0 ? $" and {ascendancyRanks} ascendancy points" : "") + ", so choose.");
             }
             else if (n.Kind == NodeKind.Ability && !n.Purchasable)
             {
