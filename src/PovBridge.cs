@@ -1341,7 +1341,8 @@ namespace PeltaLix.DemigodTree
                 if (secondaryAttack || !cfgEnabled.Value || !cfgClaws.Value) return;
                 Player player = __instance as Player;
                 if (player == null || player != Player.m_localPlayer) return;
-                // An ongoing attack keeps its animation; the next hit of a claw chain is a claw swing too.
+                // An ongoing attack keeps its animation; the next hit of a claw chain is a claw
+                // swing too.
                 if (player.InAttack() && currentAttack(player)?.m_attackAnimation != ClawAnimation) return;
                 ItemDrop.ItemData weapon = player.GetCurrentWeapon();
                 if (weapon == null || weapon.m_shared == null || weapon.m_shared.m_attack == null) return;

@@ -456,7 +456,7 @@ namespace PeltaLix.DemigodTree
                 int spentAscendancy = Progress.SpentAscendancy(tree.God);
                 int freeAscendancy = earnedAscendancy - spentAscendancy;
                 ascendancyNow = $"   •   Ascendancy: <color=#B58CFF>{Mathf.Max(freeAscendancy, 0)}</color> ({spentAscendancy}/{earnedAscendancy})"
-                          + (freeAscendancy < 0 ? $" <color=#E05050>({-freeAscendancy} over)</color>" : "");
+                                + (freeAscendancy < 0 ? $" <color=#E05050>({-freeAscendancy} over)</color>" : "");
                 if (!PovHalls.TreeFromHalls)
                 {
                     source += $"   •   Halls cleared {PovHalls.Clears()}";
